@@ -18,7 +18,7 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Services
     public class DotNetZipFileStore : IBackupStore, IDisposable
     {
 
-        private readonly ILogger<ZipFileStore> _logger;
+        private readonly ILogger<DotNetZipFileStore> _logger;
         private readonly BackupOptions _options;
         private readonly IEnumerable<IOffsiteCopyProvider> _copyProviders;
         private readonly IBackupResult _backupResult;
@@ -34,7 +34,7 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Services
         public DotNetZipFileStore(ILoggerFactory loggerFactory, IOptions<BackupOptions> options,
             IEnumerable<IOffsiteCopyProvider> copyProviders, IBackupResult backupResult)
         {
-            _logger = loggerFactory.CreateLogger<ZipFileStore>();
+            _logger = loggerFactory.CreateLogger<DotNetZipFileStore>();
             _options = options.Value;
             _copyProviders = copyProviders;
             _backupResult = backupResult;
