@@ -1,6 +1,7 @@
 using Ionic.Zip;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Xunit;
 using ZenlaTec.Infra.Hurricane.Backup.Enums;
 using ZenlaTec.Infra.Hurricane.Backup.Extensions;
@@ -46,7 +47,7 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Tests
                 using (var content = new MemoryStream())
                 {
                     entry.ExtractWithPassword(content, key);
-                    Assert.Equal("config", System.Text.Encoding.UTF8.GetString(content.ToArray()));
+                    Assert.Equal("config", Encoding.UTF8.GetString(content.ToArray()));
                 }
                 Assert.Equal(zip.Entries.Sum(zipEntry => zipEntry.UncompressedSize), result.TotalBytes);
             }

@@ -65,6 +65,7 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Tests
             {
                 backupService.DoBackup().Wait();
             }
+            // Left alive, the logger and file-watch threads can hang Mono when the test domain unloads.
             serviceProvider.Dispose();
             ((IDisposable)startup.Configuration).Dispose();
             return published;
