@@ -16,12 +16,16 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Tests
 {
     /// <summary>
     /// Sets a backup run up as the README does: the registry under a folder of its own, and
-    /// appsettings.json beside the program, which is also the working folder.
+    /// appsettings.json beside the program, which is also the working folder, and the regedit and
+    /// netsh stand-ins first on PATH.
     /// </summary>
     static class TestEnvironment
     {
+        public static readonly string StubsPath = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs"));
+
         static TestEnvironment()
         {
+            Environment.SetEnvironmentVariable("PATH", StubsPath + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", NewFolder());
             Environment.SetEnvironmentVariable("ProgramData", NewFolder());
             Environment.CurrentDirectory = AppContext.BaseDirectory;
