@@ -16,7 +16,7 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Tests
         [Fact]
         public void BackupRun_StoresTheRegistryAndIpConfigExports()
         {
-            var offsitePath = PrepareRun(out _);
+            var offsitePath = TestEnvironment.PrepareRun(settings => { });
 
             var result = TestEnvironment.RunBackup();
 
@@ -34,7 +34,7 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Tests
         [Fact]
         public void MissingExportPrograms_EndInWarningAndTheRunGoesOn()
         {
-            var offsitePath = PrepareRun(out var installDir);
+            var offsitePath = TestEnvironment.PrepareRun(settings => { });
             var path = Environment.GetEnvironmentVariable("PATH");
             IBackupResult result;
             Environment.SetEnvironmentVariable("PATH", path.Replace(TestEnvironment.StubsPath + Path.PathSeparator, ""));
@@ -51,22 +51,9 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Tests
             Assert.Equal(3, result.Exceptions.OfType<Win32Exception>().Count());
             using (var zip = ZipFile.Read(Assert.Single(Directory.GetFiles(offsitePath))))
             {
-                Assert.True(zip.ContainsEntry(installDir.TrimStart('/') + "/hurricane.cfg"));
+                Assert.Contains(zip.EntryFileNames, name => name.EndsWith("/hurricane.cfg"));
                 Assert.DoesNotContain(zip.EntryFileNames, name => ExportNames.Contains(name));
             }
-        }
-
-        static string PrepareRun(out string installDir)
-        {
-            installDir = TestEnvironment.NewFolder();
-            File.WriteAllText(Path.Combine(installDir, "hurricane.cfg"), "config");
-            var offsitePath = TestEnvironment.NewFolder();
-            TestEnvironment.WriteSettings(installDir, settings =>
-            {
-                settings["BackupOptions"]["OffsitePath"] = offsitePath;
-                settings["BackupOptions"]["StagingPath"] = TestEnvironment.NewFolder();
-            });
-            return offsitePath;
         }
     }
 }

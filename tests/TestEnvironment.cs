@@ -52,6 +52,24 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Tests
         }
 
         /// <summary>
+        /// Writes settings for a run of an install folder that holds hurricane.cfg, with staging and
+        /// offsite folders of its own and the changes given, and gives the offsite folder.
+        /// </summary>
+        public static string PrepareRun(Action<JObject> configure)
+        {
+            var installDir = NewFolder();
+            File.WriteAllText(Path.Combine(installDir, "hurricane.cfg"), "config");
+            var offsitePath = NewFolder();
+            WriteSettings(installDir, settings =>
+            {
+                settings["BackupOptions"]["OffsitePath"] = offsitePath;
+                settings["BackupOptions"]["StagingPath"] = NewFolder();
+                configure(settings);
+            });
+            return offsitePath;
+        }
+
+        /// <summary>
         /// Runs a backup as Program does and gives the result that was published, null for none.
         /// </summary>
         public static IBackupResult RunBackup()
