@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Xunit;
-using ZenlaTec.Infra.Hurricane.Backup.Enums;
 using ZenlaTec.Infra.Hurricane.Backup.Extensions;
 
 namespace ZenlaTec.Infra.Hurricane.Backup.Tests
@@ -51,25 +50,6 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Tests
                 }
                 Assert.Equal(zip.Entries.Sum(zipEntry => zipEntry.UncompressedSize), result.TotalBytes);
             }
-        }
-
-        [Fact]
-        public void FailedOffsiteCopy_EndsInErrorAndIsStillPublished()
-        {
-            var installDir = TestEnvironment.NewFolder();
-            File.WriteAllText(Path.Combine(installDir, "hurricane.cfg"), "config");
-            var offsitePath = Path.Combine(TestEnvironment.NewFolder(), "a-file");
-            File.WriteAllText(offsitePath, "in the way");
-            TestEnvironment.WriteSettings(installDir, settings =>
-            {
-                settings["BackupOptions"]["OffsitePath"] = offsitePath;
-                settings["BackupOptions"]["StagingPath"] = TestEnvironment.NewFolder();
-            });
-
-            var result = TestEnvironment.RunBackup();
-
-            Assert.Equal(BackupStatus.Error, result.BackupStatus);
-            Assert.Contains(result.Exceptions, e => e is IOException);
         }
     }
 }

@@ -42,7 +42,10 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Tests
             try
             {
                 using (var client = Client(port))
-                    return client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = "hms-backups" }).Result != null;
+                {
+                    client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = "hms-backups" }).Wait();
+                    return true;
+                }
             }
             catch (AggregateException)
             {

@@ -1,6 +1,9 @@
+using Newtonsoft.Json.Linq;
 using System.IO;
 using System.Linq;
 using Xunit;
+using ZenlaTec.Infra.Hurricane.Backup.Enums;
+using ZenlaTec.Infra.Hurricane.Backup.Models;
 
 namespace ZenlaTec.Infra.Hurricane.Backup.Tests
 {
@@ -11,10 +14,12 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Tests
         {
             var mails = RunAndCollectMails("ops@localhost", onlyReportIfErrors: false, blockOffsiteCopy: true, out var result);
 
+            Assert.Equal(BackupStatus.Error, result.BackupStatus);
             var mail = Assert.Single(mails);
             Assert.Contains("Subject: Error: HMS Backup Completed", mail);
             Assert.Contains($"Total Bytes: {result.TotalBytes}", mail);
-            Assert.Contains("Errors: \r\n" + result.Exceptions.Single().Message.Substring(0, 20), mail);
+            var error = Assert.IsAssignableFrom<IOException>(result.Exceptions.Single());
+            Assert.Contains("Errors: \r\n" + error.Message.Substring(0, 20), mail);
         }
 
         [Theory]
@@ -32,7 +37,7 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Tests
         /// Runs a backup that reports to the SMTP stand-in, with a file in the way of the offsite
         /// copy when blockOffsiteCopy is set, and gives the mails that arrived.
         /// </summary>
-        static string[] RunAndCollectMails(string recipient, bool onlyReportIfErrors, bool blockOffsiteCopy, out Models.IBackupResult result)
+        static string[] RunAndCollectMails(string recipient, bool onlyReportIfErrors, bool blockOffsiteCopy, out IBackupResult result)
         {
             var mailFolder = TestEnvironment.NewFolder();
             using (var smtp = new StandIn("smtp/start", mailFolder, StandIn.Listens))
@@ -47,7 +52,7 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Tests
                     }
                     settings["SmtpOptions"]["Server"] = "localhost";
                     settings["SmtpOptions"]["Port"] = smtp.Port;
-                    settings["SmtpOptions"]["Recipients"] = new Newtonsoft.Json.Linq.JArray(recipient);
+                    settings["SmtpOptions"]["Recipients"] = new JArray(recipient);
                     settings["SmtpOptions"]["OnlyReportIfErrors"] = onlyReportIfErrors;
                 });
 

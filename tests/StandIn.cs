@@ -32,8 +32,6 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             });
-            _process.OutputDataReceived += (sender, e) => { };
-            _process.ErrorDataReceived += (sender, e) => { };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
 
