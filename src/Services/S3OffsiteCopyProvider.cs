@@ -36,15 +36,17 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Services
             var keyPath = string.IsNullOrWhiteSpace(_options.AwsKeyPath) ? System.Environment.MachineName.ToLower() : _options.AwsKeyPath;
             if (_options != null && !string.IsNullOrEmpty(accessKey) && !string.IsNullOrEmpty(secretKey))
             {
-                AmazonS3Client s3Client = new AmazonS3Client(accessKey, secretKey, RegionEndpoint.GetBySystemName(_options.AwsRegion));
-                PutObjectRequest putObjectRequest = new PutObjectRequest();
-                putObjectRequest.BucketName = _options.AwsBucketName;
-                putObjectRequest.InputStream = stream;
-                putObjectRequest.Key = $"{keyPath}/{fileName}";
-                // The stream is left open for the caller, who owns it and may go on to use it.
-                putObjectRequest.AutoCloseStream = false;
-                _logger.LogInformation($"Copying {fileName} to S3 bucket {_options.AwsBucketName}");
-                await s3Client.PutObjectAsync(putObjectRequest);
+                using (AmazonS3Client s3Client = new AmazonS3Client(accessKey, secretKey, RegionEndpoint.GetBySystemName(_options.AwsRegion)))
+                {
+                    PutObjectRequest putObjectRequest = new PutObjectRequest();
+                    putObjectRequest.BucketName = _options.AwsBucketName;
+                    putObjectRequest.InputStream = stream;
+                    putObjectRequest.Key = $"{keyPath}/{fileName}";
+                    // The stream is left open for the caller, who owns it and may go on to use it.
+                    putObjectRequest.AutoCloseStream = false;
+                    _logger.LogInformation($"Copying {fileName} to S3 bucket {_options.AwsBucketName}");
+                    await s3Client.PutObjectAsync(putObjectRequest);
+                }
             }
             else
                 _logger.LogInformation($"To use S3 offsite backup configure AwsAccessKeyId and AwsSecretAccessKey in appsettings.json");

@@ -47,37 +47,41 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Services
 
                 try
                 {
-                    var smtp = new SmtpClient(_options.Server, _options.Port);
-                    smtp.EnableSsl = true;
-                    smtp.Credentials = new NetworkCredential(_options.UserName, password);
-                    // Only SendAsync raises SendCompleted. Completion of the SendMailAsync call
-                    // below is awaited directly.
-                    smtp.SendCompleted += (object o, AsyncCompletedEventArgs s) =>
+                    using (var smtp = new SmtpClient(_options.Server, _options.Port))
                     {
-                        _logger.LogInformation($"Email message sent {s.Error?.Message}");
-                    };
+                        smtp.EnableSsl = true;
+                        smtp.Credentials = new NetworkCredential(_options.UserName, password);
+                        // Only SendAsync raises SendCompleted. Completion of the SendMailAsync call
+                        // below is awaited directly.
+                        smtp.SendCompleted += (object o, AsyncCompletedEventArgs s) =>
+                        {
+                            _logger.LogInformation($"Email message sent {s.Error?.Message}");
+                        };
 
-                    var msg = new MailMessage();
-                    // Each address is parsed here, so a malformed entry throws FormatException
-                    // when the list is enumerated. The general catch below logs it.
-                    var recipients = _options.Recipients.Select(to => new MailAddress(to));
-                    msg.From = new MailAddress(_options.From);
-                    foreach (var recipient in recipients)
-                        msg.To.Add(recipient);
-                    msg.Subject = $"{backupResult.BackupStatus}: HMS Backup Completed on {Environment.MachineName}";
+                        using (var msg = new MailMessage())
+                        {
+                            // Each address is parsed here, so a malformed entry throws FormatException
+                            // when the list is enumerated. The general catch below logs it.
+                            var recipients = _options.Recipients.Select(to => new MailAddress(to));
+                            msg.From = new MailAddress(_options.From);
+                            foreach (var recipient in recipients)
+                                msg.To.Add(recipient);
+                            msg.Subject = $"{backupResult.BackupStatus}: HMS Backup Completed on {Environment.MachineName}";
 
-                    var builder = new StringBuilder();
-                    builder.AppendLine($"Backup Result: {backupResult.BackupStatus}");
-                    builder.AppendLine($"Total Bytes: {backupResult.TotalBytes}");
-                    builder.AppendLine($"Message: {backupResult.Message}");
-                    builder.AppendLine("Errors: ");
+                            var builder = new StringBuilder();
+                            builder.AppendLine($"Backup Result: {backupResult.BackupStatus}");
+                            builder.AppendLine($"Total Bytes: {backupResult.TotalBytes}");
+                            builder.AppendLine($"Message: {backupResult.Message}");
+                            builder.AppendLine("Errors: ");
 
-                    foreach (var e in backupResult.Exceptions)
-                        builder.AppendLine(e.Message);
-                    msg.Body = builder.ToString();
+                            foreach (var e in backupResult.Exceptions)
+                                builder.AppendLine(e.Message);
+                            msg.Body = builder.ToString();
 
-                    await smtp.SendMailAsync(msg);
-                    _logger.LogTrace($"End {nameof(Notify)}");
+                            await smtp.SendMailAsync(msg);
+                            _logger.LogTrace($"End {nameof(Notify)}");
+                        }
+                    }
                 }
                 catch (SmtpFailedRecipientsException ex)
                 {
