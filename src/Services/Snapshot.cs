@@ -13,7 +13,7 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Services
     class Snapshot : IDisposable
     {
         private IVssBackupComponents _backup;
-        private Guid _set_id;
+        private Guid _setId;
         List<SnapshotVolume> Volumes { get; set; }
 
         public Snapshot(IVssBackupComponents backup)
@@ -21,7 +21,7 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Services
             _backup = backup;
             // The set is started on construction, so AddVolume must come before Copy, the point at
             // which the set is actually created.
-            _set_id = backup.StartSnapshotSet();
+            _setId = backup.StartSnapshotSet();
             Volumes = new List<SnapshotVolume>();
         }
 
@@ -62,7 +62,7 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Services
 
         public void Delete()
         {
-            _backup.DeleteSnapshotSet(_set_id, false);
+            _backup.DeleteSnapshotSet(_setId, false);
         }
 
         public string GetSnapshotVolumeRoot(string path)
