@@ -20,12 +20,12 @@ namespace ZenlaTec.Infra.Hurricane.Backup
 
             // The logger comes from the container so it shares the console, NLog and event log
             // sinks set up in Startup.
-            var _logger = serviceProvider.GetRequiredService<ILoggerFactory>()
+            var logger = serviceProvider.GetRequiredService<ILoggerFactory>()
                                                            .CreateLogger<Program>();
 
             try
             {
-                _logger.LogTrace($"Begin {nameof(Main)}");
+                logger.LogTrace($"Begin {nameof(Main)}");
 
 
                 // Disposing the service disposes every provider and store, which closes and then
@@ -42,15 +42,15 @@ namespace ZenlaTec.Infra.Hurricane.Backup
                 // Each inner exception is logged on its own so none is hidden behind the wrapper's
                 // message.
                 foreach(Exception e in ae.InnerExceptions)
-                    _logger.LogCritical(100, e , e.Message);
+                    logger.LogCritical(100, e , e.Message);
             }
             catch (Exception e)
             {
-                _logger.LogCritical(100, e, e.Message);
+                logger.LogCritical(100, e, e.Message);
 
             }            
 
-            _logger.LogTrace($"End {nameof(Main)}");
+            logger.LogTrace($"End {nameof(Main)}");
         }
 
         /// <summary>
