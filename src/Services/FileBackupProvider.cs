@@ -56,10 +56,10 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Services
             _logger.LogTrace($"Starting {nameof(DoBackupAsync)}");
             _vss.Initialize();
             // Only fixed NTFS drives are snapshotted. A path on any other drive has no snapshot.
-            var setDirectorySnapshots = DriveInfo.GetDrives().Where(x => x.DriveType.Equals(DriveType.Fixed) && x.DriveFormat == "NTFS")
+            var volumes = DriveInfo.GetDrives().Where(x => x.DriveType.Equals(DriveType.Fixed) && x.DriveFormat == "NTFS")
                 .Select(drive => drive.RootDirectory.Name)
                 .ToArray();
-            _vss.Setup(setDirectorySnapshots);
+            _vss.Setup(volumes);
             await ProcessBackupItemsAsync();
             return _result;
         }
