@@ -122,7 +122,7 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Utilities
 
                     // Skips empty values and values that already decrypt, so running the encrypt
                     // switch twice does not double-encrypt.
-                    if (!string.IsNullOrEmpty(val) && !val.TryDecrypt(out string decryped))
+                    if (!string.IsNullOrEmpty(val) && !val.TryDecrypt(out string decrypted))
                     {
                         var encrypted = JValue.CreateString(val.Encrypt());
                         token.Replace(encrypted);
@@ -153,10 +153,10 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Utilities
                     var val = token.Value<string>();
 
                     // Only values that decrypt are replaced; plain-text entries stay as they are.
-                    if (!string.IsNullOrEmpty(val) && val.TryDecrypt(out string decryped))
+                    if (!string.IsNullOrEmpty(val) && val.TryDecrypt(out string decrypted))
                     {
-                        var encrypted = JValue.CreateString(decryped);
-                        token.Replace(encrypted);
+                        var plainText = JValue.CreateString(decrypted);
+                        token.Replace(plainText);
                     }
                 }
             }
