@@ -55,11 +55,10 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Utilities
         public static string GetHurricanePath() {
 
             string regkey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Quiksoft\Hurricane Server\1.0";
-            object regvalue = null;
 
             // Registry.GetValue returns null when the key or value is missing, which leads to the
             // fallback below.
-            var hurricanePath = (string)Registry.GetValue(regkey, "InstallDir", regvalue);
+            var hurricanePath = (string)Registry.GetValue(regkey, "InstallDir", null);
 
              // no hurricane was found if the registry path is empty, so look for a few common locations and find one there
             if (string.IsNullOrEmpty(hurricanePath))
