@@ -78,7 +78,7 @@ namespace ZenlaTec.Infra.Hurricane.Backup.Services
             // A trailing separator marks the entry as a directory rather than an empty file.
             if (!entryName.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                entryName = $@"{entryName}{Path.DirectorySeparatorChar.ToString()}";
+                entryName = $"{entryName}{Path.DirectorySeparatorChar}";
             }
 
             _zip.PutNextEntry(entryName);
